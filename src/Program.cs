@@ -30,6 +30,7 @@ namespace skinFix
             HandleSkinFiles(m_SkinAppFolder);
             // Skins are renamed before the options are reset to the default skin.
             FixUserOptions(m_UserAppFolder);
+            FixLayout(m_LayAppFolder);
 
             Aoc.Logger.WriteInfo("=== Log End ===");
             }
