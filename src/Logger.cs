@@ -18,7 +18,7 @@ namespace Aoc
         static string m_LogFile;
 
         /// <summary>
-        /// The log is folder\name.log; with append an earlier run's log is kept and written on,
+        /// The log is folder/name.log; with append an earlier run's log is kept and written on,
         /// else it is started anew.
         /// </summary>
         public static void Init(RenameType renameType, string folder, string name, bool append)
