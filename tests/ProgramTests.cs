@@ -43,12 +43,11 @@ namespace skinFix.Tests
             return Path.Combine(m_AceFolder, Path.Combine(parts));
             }
 
-        string WriteAceFile(string text, params string[] parts)
+        void WriteAceFile(string text, params string[] parts)
             {
             string path = AcePath(parts);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
-            return path;
             }
 
         [Fact]
