@@ -97,13 +97,15 @@ namespace skinFix
                     return "fail to move old skin file";
                 case 4:
                     return "old file ignored";
+                case 5:
+                    return "fail to load skin file";
                 default:
                     return "unknown result";
                 }
             }
         /// <summary>
-        /// Returns 0 renamed, 1 already current, 2 missing, 3 rename failed, 4 already renamed; the
-        /// strings come from HandleSkinResToString.
+        /// Returns 0 renamed, 1 already current, 2 missing, 3 rename failed, 4 already renamed, 5 not
+        /// valid XML; the strings come from HandleSkinResToString.
         /// </summary>
         static int HandleSkinFile(string skinApp, string fname)
             {
@@ -134,10 +136,17 @@ namespace skinFix
             string old_fname = String.Format("{0} - {1} {2}.skin", fshort, strVersion, strCurrentVersion);
 
             XmlDocument doc = new XmlDocument();
-            doc.Load(fname);
+            try
+                {
+                doc.Load(fname);
+                }
+            catch (Exception ex)
+                {
+                Aoc.Logger.WriteException(ex, String.Format("fail to load skin file {0}", fname));
+                return 5;
+                }
             // A skin holding any RefGroup element counts as current; only files without one are
-            // renamed. A file that is not valid XML throws here, which aborts the whole loop in
-            // HandleSkinFiles, so later files are not handled.
+            // renamed. A file that is not valid XML is left as it is and the loop goes on.
             XmlNodeList nodes = doc.GetElementsByTagName("RefGroup");
             if (nodes.Count > 0)
                 {
