@@ -306,7 +306,7 @@ namespace skinFix
             if (!File.Exists(userLayout))
                 {
                 Aoc.Logger.WriteInfo("No User lay file exist {0}", userLayout);
-                // no file founddo nothing
+                // no file found, do nothing
                 return;
                 }
             if (File.Exists(userOrgLay))
